@@ -1,0 +1,120 @@
+using Nancy;
+using System;
+using System.Runtime.InteropServices;
+using System.Net.Http;
+using Newtonsoft.Json;
+
+namespace ZebraHelper
+{
+    public partial class PrinterModule : Nancy.NancyModule
+    {
+        private object PrintQrCode(dynamic parameters)
+        {
+            // 檢查是否有轉發 IP
+            if (!string.IsNullOrEmpty(forwardToIP))
+            {
+                // A forwarded request skips every check below and returns the other host's answer
+                // as it is.
+                return this.ForwardRequest("/label/{guid}/printQRCode/{errorCorrection}/{magnification}/{qualityLevel}/{model}", parameters, forwardToIP);
+            }
+
+            Guid result;
+            if (!Guid.TryParse(parameters.guid, out result))
+            {
+                return Response.AsJson(new { status = "fail", message = "Invalid GUID." });
+            }
+
+            if (!labels.ContainsKey(result))
+            {
+                return Response.AsJson(new { status = "fail", message = $"Label with GUID {result} not found." });
+            }
+
+            string qrCodeData = Request.Query["data"];
+            if (string.IsNullOrEmpty(qrCodeData))
+            {
+                return Response.AsJson(new { status = "fail", message = "QR code data must be provided." });
+            }
+
+            string errorCorrection = parameters.errorCorrection;
+            if (!IsAlphanumeric(errorCorrection))
+            {
+                return Response.AsJson(new { status = "fail", message = "Invalid error correction." });
+            }
+            int magnification;
+            if (!int.TryParse(parameters.magnification, out magnification) || magnification < 1)
+            {
+                return Response.AsJson(new { status = "fail", message = "Invalid magnification. Please provide a numeric value greater than zero." });
+            }
+
+            int qualityLevel;
+            if (!int.TryParse(parameters.qualityLevel, out qualityLevel) || qualityLevel < 0 || qualityLevel > 200)
+            {
+                return Response.AsJson(new { status = "fail", message = "Invalid quality level. Please provide a numeric value between 0 and 200." });
+            }
+
+            int model;
+            if (!int.TryParse(parameters.model, out model) || (model != 1 && model != 2))
+            {
+                return Response.AsJson(new { status = "fail", message = "Invalid model. Must be 1 or 2." });
+            }
+
+            // Every check has passed by this point, so a failed request leaves the label's content
+            // and position unchanged.
+            Label label = labels[result];
+            string printCommand = string.Format(
+                "^FO{0},{1}^BQ,{2},{3},{4},{5}^FH^FDQA,{6}^FS",
+                label.X,
+                label.Y,
+                model,
+                magnification,
+                qualityLevel,
+                errorCorrection,
+                EscapeFieldData(qrCodeData)
+            );
+
+            // Commands accumulate in call order, and each one is placed at the position the
+            // previous call left.
+            label.Content += printCommand;
+
+            // 更新每張標籤的偏移位置
+            int labelLengthMM = model == 1 ? 177 : 105;
+            int labelLengthDots = labelLengthMM * magnification;
+            // The division is integer and runs before the cast, so the offset is the dot length
+            // rounded down to a whole multiple of printerDpi. For example, 105 * 3 = 315 with
+            // printerDpi 203 gives 1 * 203 = 203, and any length below printerDpi gives 0.
+            int offset = (int)((double)(labelLengthDots / printerDpi) * printerDpi);
+            label.Y += offset;
+
+            // 重置下一張標籤開始位置為 marginLeft
+            label.X = marginLeft;
+
+            return Response.AsJson(new { status = "success", message = $"QR code printed: {qrCodeData} on label {result}" });
+        }
+
+        private static bool IsAlphanumeric(string value)
+        {
+            if (string.IsNullOrEmpty(value))
+            {
+                return false;
+            }
+            foreach (char c in value)
+            {
+                // char.IsLetterOrDigit also accepts non-ASCII letters and digits, so the c > 127
+                // test keeps the value to ASCII, because it is written unescaped into the ^BQ
+                // command.
+                if (!char.IsLetterOrDigit(c) || c > 127)
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        private static string EscapeFieldData(string value)
+        {
+            // Underscores must be replaced first. ^FH makes "_" the hex escape prefix, so doing
+            // this later would re-escape the "_" in "_5E" and "_7E".
+            return value.Replace("_", "_5F").Replace("^", "_5E").Replace("~", "_7E");
+        }
+    }
+}
