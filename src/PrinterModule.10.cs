@@ -21,7 +21,7 @@ namespace ZebraHelper
             // local label store is touched.
             if (!string.IsNullOrEmpty(forwardToIP))
             {
-                return ForwardRequest(this, "/label/{guid}/setCopies/{copies}", parameters, forwardToIP);
+                return ForwardRequest("/label/{guid}/setCopies/{copies}", parameters, forwardToIP);
             }
             Guid guid;
             if (!Guid.TryParse(parameters.guid, out guid))
@@ -60,7 +60,7 @@ namespace ZebraHelper
         {
             if (!string.IsNullOrEmpty(forwardToIP))
             {
-                return ForwardRequest(this, "/label/{guid}/end", parameters, forwardToIP);
+                return ForwardRequest("/label/{guid}/end", parameters, forwardToIP);
             }
 
             Guid guid;

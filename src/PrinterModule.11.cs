@@ -1,9 +1,7 @@
 using System.Drawing.Imaging;
 using System.Timers;
 using Nancy;
-using Nancy.Responses;
 using Zebra.Sdk.Comm;
-using Zebra.Sdk.Printer;
 
 namespace ZebraHelper
 {

@@ -7,10 +7,8 @@ using System.IO;
 using System.Linq;
 using Zebra.Sdk.Comm;
 using Zebra.Sdk.Printer.Discovery;
-using Nancy.Extensions;
 using Newtonsoft.Json.Linq;
 using System.Net.Http;
-using Nancy.IO;
 
 namespace ZebraHelper
 {
@@ -29,7 +27,7 @@ namespace ZebraHelper
 
                 if (!string.IsNullOrEmpty(forwardToIP))
                 {
-                    return ForwardRequest(Request, "/label/create/{width}/{height}", parameters, forwardToIP);
+                    return ForwardRequest("/label/create/{width}/{height}", parameters, forwardToIP);
                 }
 
                 if (!int.TryParse(width, out int labelWidth) || labelWidth <= 0)
@@ -59,7 +57,7 @@ namespace ZebraHelper
 
                 if (!string.IsNullOrEmpty(forwardToIP))
                 {
-                    return ForwardRequest(Request, "/label/setMargins/{marginLeft}/{marginTop}", parameters, forwardToIP);
+                    return ForwardRequest("/label/setMargins/{marginLeft}/{marginTop}", parameters, forwardToIP);
                 }
 
                 if (!int.TryParse(marginLeftStr, out int marginL) || marginL < 0)
@@ -78,7 +76,7 @@ namespace ZebraHelper
             {
                 if (!string.IsNullOrEmpty(forwardToIP))
                 {
-                    return ForwardRequest(Request, "/label/{guid}/setFont/{fontName}/{orientation}/{fontHeight}/{fontWidth}", parameters, forwardToIP);
+                    return ForwardRequest("/label/{guid}/setFont/{fontName}/{orientation}/{fontHeight}/{fontWidth}", parameters, forwardToIP);
                 }
 
                 Guid guid;
@@ -117,7 +115,7 @@ namespace ZebraHelper
                 string text = Request.Query["text"];
                 if (!string.IsNullOrEmpty(forwardToIP))
                 {
-                    return ForwardRequest(Request, $"/label/{{guid}}/printText?text={Uri.EscapeDataString(text)}", parameters, forwardToIP);
+                    return ForwardRequest($"/label/{{guid}}/printText?text={Uri.EscapeDataString(text)}", parameters, forwardToIP);
                 }
 
                 Guid guid;
@@ -143,7 +141,7 @@ namespace ZebraHelper
                 string text = Request.Query["text"];
                 if (!string.IsNullOrEmpty(forwardToIP))
                 {
-                    return ForwardRequest(Request, $"/label/{{guid}}/printTextLn?text={Uri.EscapeDataString(text)}", parameters, forwardToIP);
+                    return ForwardRequest($"/label/{{guid}}/printTextLn?text={Uri.EscapeDataString(text)}", parameters, forwardToIP);
                 }
 
                 Guid guid;
@@ -167,7 +165,7 @@ namespace ZebraHelper
             {
                 if (!string.IsNullOrEmpty(forwardToIP))
                 {
-                    return ForwardRequest(Request, "/label/{guid}/printBarcode/{barcodeType}/{width}/{height}/{orientation}/{printText}/{barcode}", parameters, forwardToIP);
+                    return ForwardRequest("/label/{guid}/printBarcode/{barcodeType}/{width}/{height}/{orientation}/{printText}/{barcode}", parameters, forwardToIP);
                 }
 
                 Guid guid;
@@ -227,7 +225,7 @@ namespace ZebraHelper
             {
                 if (!string.IsNullOrEmpty(forwardToIP))
                 {
-                    return ForwardRequest(Request, "/label/{guid}/printQRCode/{errorCorrection}/{magnification}/{qualityLevel}/{model}", parameters, forwardToIP);
+                    return ForwardRequest("/label/{guid}/printQRCode/{errorCorrection}/{magnification}/{qualityLevel}/{model}", parameters, forwardToIP);
                 }
 
                 Guid guid;
@@ -270,7 +268,7 @@ namespace ZebraHelper
             {
                 if (!string.IsNullOrEmpty(forwardToIP))
                 {
-                    return ForwardRequest(Request, "/label/{guid}/moveTo/{x}/{y}", parameters, forwardToIP);
+                    return ForwardRequest("/label/{guid}/moveTo/{x}/{y}", parameters, forwardToIP);
                 }
 
                 Guid guid;
@@ -305,7 +303,7 @@ namespace ZebraHelper
             {
                 if (!string.IsNullOrEmpty(forwardToIP))
                 {
-                    return ForwardRequest(Request, "/label/{guid}/incrementY/{y}", parameters, forwardToIP);
+                    return ForwardRequest("/label/{guid}/incrementY/{y}", parameters, forwardToIP);
                 }
 
                 // Validate 'guid'
@@ -332,7 +330,7 @@ namespace ZebraHelper
             {
                 if (!string.IsNullOrEmpty(forwardToIP))
                 {
-                    return ForwardRequest(Request, "/label/{guid}/incrementX/{x}", parameters, forwardToIP);
+                    return ForwardRequest("/label/{guid}/incrementX/{x}", parameters, forwardToIP);
                 }
 
                 // Validate 'guid'
@@ -359,7 +357,7 @@ namespace ZebraHelper
             {
                 if (!string.IsNullOrEmpty(forwardToIP))
                 {
-                    return ForwardRequest(Request, "/label/{guid}/setCopies/{copies}", parameters, forwardToIP);
+                    return ForwardRequest("/label/{guid}/setCopies/{copies}", parameters, forwardToIP);
                 }
 
                 Guid guid;
@@ -383,7 +381,7 @@ namespace ZebraHelper
             {
                 if (!string.IsNullOrEmpty(forwardToIP))
                 {
-                    return ForwardRequest(Request, "/label/{guid}/end", parameters, forwardToIP);
+                    return ForwardRequest("/label/{guid}/end", parameters, forwardToIP);
                 }
 
                 Guid guid;

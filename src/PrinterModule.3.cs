@@ -2,27 +2,14 @@ using System;
 using System.Net.Sockets;
 using System.Net.Http;
 using Nancy;
-using ZPLPrinter = SdkApi.Desktop.ZPLPrinter;
 using Newtonsoft.Json;
-using SdkApi.Desktop;
 using System.Runtime.InteropServices;
-using SdkApi.Core;
 using System.Collections.Generic;
 
 namespace ZebraHelper
 {
     public partial class PrinterModule : NancyModule
     {
-        public static string printerAddress = "";
-        public static string braceLetPrinterAddress = "";
-        public static bool isZebraPrinter = true;
-        public static int localDarkness = 10;
-        public static int localMarginLeft = 0;
-        public static int localMarginTop = 0;
-        public static string forwardToIP = "";
-        public static bool humanReadableEnabled = true;
-        public static int spaceAfterBarcode = 0;
-
         private static Dictionary<Guid, Label> labels = new Dictionary<Guid, Label>();
 
         private object CreateLabel(dynamic parameters)

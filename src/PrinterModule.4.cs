@@ -1,10 +1,7 @@
 using Nancy;
-using Nancy.ModelBinding;
-using SdkApi.Desktop;
 using System;
 using System.Runtime.CompilerServices;
 using System.Dynamic;
-using Nancy.Responses;
 using System.Net.Http;
 
 namespace ZebraHelper

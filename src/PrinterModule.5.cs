@@ -7,8 +7,6 @@ using Newtonsoft.Json.Linq;
 using Nancy.Hosting.Self;
 using Zebra.Sdk.Comm;
 using Zebra.Sdk.Printer.Discovery;
-using Zebra.Sdk.Printer;
-using Zebra.Sdk.Settings;
 using System.Drawing;
 
 namespace ZebraHelper {

@@ -101,7 +101,7 @@ namespace ZebraHelper
             var sb = new StringBuilder(text.Length);
             foreach (char c in text)
             {
-                if (c == '^' || c == '~' || c == '_')
+                if (c == '^' || c == '~' || c == '_' || c < 0x20)
                 {
                     // Two hex digits per character, e.g. '^' becomes "_5E" and '_' becomes "_5F".
                     sb.Append('_').Append(((int)c).ToString("X2"));

@@ -1,5 +1,4 @@
 using Nancy;
-using SdkApi.Desktop;
 using Newtonsoft.Json;
 using System;
 using System.Net.Http;

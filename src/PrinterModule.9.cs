@@ -3,13 +3,10 @@ using System;
 using System.Collections.Concurrent;
 using System.Drawing.Imaging;
 using System.Net.Http;
-using Zebra.Sdk.Graphics;
 using Zebra.Sdk.Printer.Discovery;
 using Newtonsoft.Json;
 using System.Drawing.Printing;
-using Zebra.Sdk.Printer;
 using Zebra.Sdk.Comm;
-using Nancy.ModelBinding;
 
 namespace ZebraHelper
 {

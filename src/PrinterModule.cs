@@ -16,7 +16,6 @@ namespace ZebraHelper
         private static float dotsPerMillimeter;
         private int marginLeft;
         private int marginTop;
-        public static bool logDiscoveredPrinterAddress;
 
         private Response ForwardRequest(string callPath, dynamic parameters, string forwardToIP) {
             try

@@ -3,7 +3,6 @@ using System.IO;
 using Newtonsoft.Json.Linq;
 using Nancy.Hosting.Self;
 using Zebra.Sdk.Printer.Discovery;
-using Zebra.Sdk.Printer;
 using System.Net.Http;
 
 namespace ZebraHelper

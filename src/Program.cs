@@ -9,12 +9,8 @@ using Nancy;
 using Nancy.Hosting.Self;
 using Newtonsoft.Json;
 using Zebra.Sdk.Comm;
-using Zebra.Sdk.Printer;
 using Zebra.Sdk.Printer.Discovery;
 using Microsoft.CSharp.RuntimeBinder;
-using Zebra.Sdk.Printer.Commands;
-using Nancy.Helpers;
-using Nancy.Bootstrapper;
 
 namespace ZebraHelper
 {
@@ -122,27 +118,6 @@ namespace ZebraHelper
             label.X = marginLeft;
 
             return Response.AsJson(new { status = "success", message = $"Barcode printed: {barcodeData} on label {guid}" });
-        }
-
-        // Writes ZPL control characters as ^FH hexadecimal escapes so they stay part of the field data
-        private static string EncodeFieldData(string data)
-        {
-            var sb = new StringBuilder(data.Length);
-            foreach (char c in data)
-            {
-                // ZPL treats ^ and ~ as command prefixes and _ as the ^FH escape indicator, so
-                // each is written as _ plus two hex digits, e.g. '^' becomes "_5E" and a tab
-                // becomes "_09".
-                if (c == '^' || c == '~' || c == '_' || c < 0x20)
-                {
-                    sb.Append('_').Append(((int)c).ToString("X2"));
-                }
-                else
-                {
-                    sb.Append(c);
-                }
-            }
-            return sb.ToString();
         }
     }
 }
