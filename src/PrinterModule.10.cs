@@ -121,9 +121,9 @@ namespace ZebraHelper
                         connection.Write(Encoding.UTF8.GetBytes(zplCommand));
                         connection.Close();
                     }
-                    else
+                    else if (!OtherPrinterUtility.RawDataToPrinter(printerAddress, Encoding.UTF8.GetBytes(zplCommand)))
                     {
-                        OtherPrinterUtility.RawDataToPrinter(printerAddress, Encoding.UTF8.GetBytes(zplCommand));
+                        throw new IOException($"the label could not be sent to printer {printerAddress}.");
                     }
 
                     // The label is removed only after the bytes were written, so a failed print

@@ -431,9 +431,9 @@ namespace ZebraHelper
                             usbConnection.Write(System.Text.Encoding.UTF8.GetBytes(zplString));
                             usbConnection.Close();
                         }
-                        else
+                        else if (!OtherPrinterUtility.RawDataToPrinter(printerAddress, System.Text.Encoding.UTF8.GetBytes(zplString)))
                         {
-                            OtherPrinterUtility.RawDataToPrinter(printerAddress, System.Text.Encoding.UTF8.GetBytes(zplString));
+                            throw new IOException($"the label could not be sent to printer {printerAddress}.");
                         }
                         
                         labels.Remove(guid);

@@ -8,8 +8,6 @@ using Newtonsoft.Json.Linq;
 using Xunit;
 using ZebraHelper;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace ZebraHelper.Tests
 {
     /// <summary>
@@ -26,11 +24,13 @@ namespace ZebraHelper.Tests
         {
             Directory.CreateDirectory(Folder);
             File.WriteAllText(ZebraPrinter, "");
+            File.WriteAllText(BraceletPrinter, "");
             File.WriteAllText(Path.Combine(Folder, "appsettings.json"), new JObject
             {
                 ["Uri"] = BaseUri,
                 ["PrinterDpi"] = 203,
                 ["PrinterAddress"] = ZebraPrinter,
+                ["BraceLetPrinterAddress"] = BraceletPrinter,
                 ["LogDiscoveredPrinterAddress"] = false,
                 ["MarginLeft"] = 5,
                 ["MarginTop"] = 7,
@@ -46,6 +46,36 @@ namespace ZebraHelper.Tests
         }
 
         public string ZebraPrinter => Path.Combine(Folder, "zebra.prn");
+        public string BraceletPrinter => Path.Combine(Folder, "bracelet.prn");
+
+        /// <summary>Puts back the settings and margins that a test may have changed.</summary>
+        public void Reset()
+        {
+            PrinterModule.printerAddress = ZebraPrinter;
+            PrinterModule.braceLetPrinterAddress = BraceletPrinter;
+            PrinterModule.isZebraPrinter = true;
+            PrinterModule.forwardToIP = "";
+            Get("/label/setMargins/0/0");
+        }
+
+        /// <summary>Reads what a printer's file holds and empties it.</summary>
+        public static string Take(string printerFile)
+        {
+            string printed = File.ReadAllText(printerFile);
+            File.WriteAllText(printerFile, "");
+            return printed;
+        }
+
+        /// <summary>Ends the label and answers the ZPL that the Zebra printer received.</summary>
+        public string Print(string guid)
+        {
+            Take(ZebraPrinter);
+            Assert.Equal("success", (string)GetJson($"/label/{guid}/end")["status"]);
+            return Take(ZebraPrinter);
+        }
+
+        public JObject PostRaw(string body) =>
+            JObject.Parse(Client.PostAsync(BaseUri + "/printer/sendRawCommand", new StringContent(body)).Result.Content.ReadAsStringAsync().Result);
 
         public static int FreePort()
         {
