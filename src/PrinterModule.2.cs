@@ -115,7 +115,7 @@ namespace ZebraHelper
                 string text = Request.Query["text"];
                 if (!string.IsNullOrEmpty(forwardToIP))
                 {
-                    return ForwardRequest($"/label/{{guid}}/printText?text={Uri.EscapeDataString(text)}", parameters, forwardToIP);
+                    return ForwardRequest($"/label/{{guid}}/printText?text={Uri.EscapeDataString(text ?? string.Empty)}", parameters, forwardToIP);
                 }
 
                 Guid guid;
@@ -131,7 +131,7 @@ namespace ZebraHelper
                 Label currentLabel = labels[guid];
                 string fontSettings = $"^A{currentLabel.FontName}{currentLabel.Orientation},{currentLabel.FontHeight},{currentLabel.FontWidth}";
 
-                currentLabel.Content += $"^FO{currentLabel.X},{currentLabel.Y}{fontSettings}^FD{text}^FS";
+                currentLabel.Content += $"^FO{currentLabel.X},{currentLabel.Y}{fontSettings}^FH^FD{EncodeFieldData(text)}^FS";
 
                 return Response.AsJson(new { status = "success", message = $"Text printed: {text} on label {guid}" });
             });
@@ -141,7 +141,7 @@ namespace ZebraHelper
                 string text = Request.Query["text"];
                 if (!string.IsNullOrEmpty(forwardToIP))
                 {
-                    return ForwardRequest($"/label/{{guid}}/printTextLn?text={Uri.EscapeDataString(text)}", parameters, forwardToIP);
+                    return ForwardRequest($"/label/{{guid}}/printTextLn?text={Uri.EscapeDataString(text ?? string.Empty)}", parameters, forwardToIP);
                 }
 
                 Guid guid;
@@ -152,9 +152,9 @@ namespace ZebraHelper
                     return Response.AsJson(new { status = "fail", message = $"Label with GUID {guid} not found." });
 
                 Label currentLabel = labels[guid];
-                string fontSettings = $"^A{currentLabel.FontName}{currentLabel.Orientation},{currentLabel.FontHeight}";
+                string fontSettings = $"^A{currentLabel.FontName}{currentLabel.Orientation},{currentLabel.FontHeight},{currentLabel.FontWidth}";
 
-                currentLabel.Content += $"^FO{currentLabel.X},{currentLabel.Y}{fontSettings}^FD{text}^FS";
+                currentLabel.Content += $"^FO{currentLabel.X},{currentLabel.Y}{fontSettings}^FH^FD{EncodeFieldData(text)}^FS";
                 currentLabel.Y += currentLabel.FontHeight + 1;
                 currentLabel.X = marginLeft;
 
@@ -177,7 +177,7 @@ namespace ZebraHelper
 
                 string barcodeType = (string)parameters.barcodeType;
                 string validBarcodeTypes = "B1,B2,B3,B4,B5,B7,B8,B9,BC,BE,BI,BJ,BK,BL,BM,BX,BQ,BA,BZ,BT,BR";
-                if (string.IsNullOrEmpty(barcodeType) || !validBarcodeTypes.Contains(barcodeType))
+                if (string.IsNullOrEmpty(barcodeType) || !validBarcodeTypes.Split(',').Contains(barcodeType))
                     return Response.AsJson(new { status = "fail", message = "Barcode type must be provided, chose from:\r\n Code 11: ^B1\r\nInterleaved 2 of 5: ^B2\r\nCode 39: ^B3\r\nCode 49: ^B4\r\nPlanet Code: ^B5\r\nPDF417: ^B7\r\nEAN-8: ^B8\r\nUPC-E: ^B9\r\nCode 128 with UCC/EAN: ^BC\r\nEAN-13: ^BE\r\nIndustrial 2 of 5: ^BI\r\nStandard 2 of 5: ^BJ\r\nANSI Codabar: ^BK\r\nLOGMARS: ^BL\r\nMSI: ^BM\r\nData Matrix: ^BX\r\nQR Code: ^BQ\r\nAztec Code: ^BA\r\nMicroPDF417: ^BZ\r\nTLC 39: ^BT\r\nGS1 DataBar: ^BR" });
 
                 int width;
@@ -209,7 +209,7 @@ namespace ZebraHelper
                     humanReadable = ",N";
                 }
 
-                string barcodeCommand = $"^FO{currentLabel.X},{currentLabel.Y}^BY{width}^{barcodeType}{orientation},{height}{humanReadable}^FD{barcode}^FS";
+                string barcodeCommand = $"^FO{currentLabel.X},{currentLabel.Y}^BY{width}^{barcodeType}{orientation},{height}{humanReadable}^FH^FD{EncodeFieldData(barcode)}^FS";
 
                 currentLabel.Content += barcodeCommand;
                 currentLabel.Y += height + spaceAfterBarcode;
@@ -240,6 +240,8 @@ namespace ZebraHelper
                     return Response.AsJson(new { status = "fail", message = "QR code data must be provided." });
 
                 string errorCorrection = (string)parameters.errorCorrection;
+                if (!IsAlphanumeric(errorCorrection))
+                    return Response.AsJson(new { status = "fail", message = "Invalid error correction." });
 
                 if (!int.TryParse((string)parameters.magnification, out int magnification) || magnification < 1)
                     return Response.AsJson(new { status = "fail", message = "Invalid magnification. Please provide a numeric value greater than zero." });
@@ -252,12 +254,12 @@ namespace ZebraHelper
 
                 Label currentLabel = labels[guid];
 
-                string qrCommand = $"^FO{currentLabel.X},{currentLabel.Y}^BQ,{model},{magnification},{qualityLevel},{errorCorrection}^FDQA,{data}^FS";
+                string qrCommand = $"^FO{currentLabel.X},{currentLabel.Y}^BQ,{model},{magnification},{qualityLevel},{errorCorrection}^FH^FDQA,{EncodeFieldData(data)}^FS";
 
                 currentLabel.Content += qrCommand;
                 var minimumQRSize = model == 1 ? 177 : 105;
                 var miniatuareQRCodeHeight = magnification;
-                var increasedHeight = (int)(((minimumQRSize*miniatuareQRCodeHeight/printerDpi) * printerDpi));
+                var increasedHeight = minimumQRSize * miniatuareQRCodeHeight;
                 currentLabel.Y += (increasedHeight);
                 currentLabel.X = marginLeft;
 
@@ -289,11 +291,10 @@ namespace ZebraHelper
                 if (yCoord < 0 || yCoord > currentLabel.Height)
                     return JsonConvert.SerializeObject(new { status = "error", message = $"Invalid Y value. Please provide a value between 0 and {currentLabel.Height}." });
 
-                currentLabel.Y = yCoord;
-
                 if (xCoord < 0 || xCoord > currentLabel.Width)
                     return JsonConvert.SerializeObject(new { status = "error", message = $"Invalid X value. Please provide a value between 0 and {currentLabel.Width}." });
 
+                currentLabel.Y = yCoord;
                 currentLabel.X = xCoord;
 
                 return Response.AsJson(new { status = "success", message = $"Moved to position: {xCoord}, {yCoord} on label {guid}" });

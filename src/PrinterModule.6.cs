@@ -75,8 +75,7 @@ namespace ZebraHelper
                 }
 
                 Label label = labels[guid];
-                // Width is left out here, unlike PrintText.
-                string asciiToken = $"^A{label.FontName}{label.Orientation},{label.FontHeight}";
+                string asciiToken = $"^A{label.FontName}{label.Orientation},{label.FontHeight},{label.FontWidth}";
                 label.Content += $"^FO{label.X},{label.Y}{asciiToken}^FH^FD{EncodeFieldData(text)}^FS";
                 // Moves the cursor one dot past the font height, e.g. Y=50 with height 30 gives
                 // 60+21=81; X returns to the left margin.

@@ -79,11 +79,9 @@ namespace ZebraHelper
             // 更新每張標籤的偏移位置
             int labelLengthMM = model == 1 ? 177 : 105;
             int labelLengthDots = labelLengthMM * magnification;
-            // The division is integer and runs before the cast, so the offset is the dot length
-            // rounded down to a whole multiple of printerDpi. For example, 105 * 3 = 315 with
-            // printerDpi 203 gives 1 * 203 = 203, and any length below printerDpi gives 0.
-            int offset = (int)((double)(labelLengthDots / printerDpi) * printerDpi);
-            label.Y += offset;
+            // The next element starts below the whole code: 105 * 3 = 315 dots for model 2 at
+            // magnification 3.
+            label.Y += labelLengthDots;
 
             // 重置下一張標籤開始位置為 marginLeft
             label.X = marginLeft;

@@ -41,9 +41,9 @@ namespace ZebraHelper
             // Both bounds are inclusive. For a label with Height 100, y = 100 is accepted and y =
             // 101 is rejected.
             if (y < 0 || y > label.Height) return JsonConvert.SerializeObject(new { status = "error", message = $"Invalid Y value. Please provide a value between 0 and {label.Height}." });
-            label.Y = y;
             if (x < 0 || x > label.Width) return JsonConvert.SerializeObject(new { status = "error", message = $"Invalid X value. Please provide a value between 0 and {label.Width}." });
 
+            label.Y = y;
             label.X = x;
 
             return Response.AsJson(new { status = "success", message = $"Moved to position: {x}, {y} on label {guid}" });

@@ -33,7 +33,7 @@ namespace ZebraHelper.Tests
 
             string printed = service.Print(guid);
 
-            string zpl = "^XA^LL239^PW399~SD10^FO5,7^A,0,0^FDHi^FS^PQ2^XZ";
+            string zpl = "^XA^LL239^PW399~SD10^FO5,7^A,0,0^FH^FDHi^FS^PQ2^XZ";
             Assert.Equal(zpl, printed);
             Assert.EndsWith(zpl + System.Environment.NewLine, File.ReadAllText(Path.Combine(service.Folder, "ZPLCommandLog.txt")));
             Assert.EndsWith("not found.", (string)service.GetJson($"/label/{guid}/end")["message"]);
