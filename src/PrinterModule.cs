@@ -57,7 +57,7 @@ namespace ZebraHelper
             try 
             {
                 var client = new HttpClient();
-                var json = JsonConvert.SerializeObject(new { ZplCommand = zplCommand });
+                var json = JsonConvert.SerializeObject(new { command = zplCommand });
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
 
                 var response = await client.PostAsync(forwardToIP + "/printer/sendRawCommand", content);

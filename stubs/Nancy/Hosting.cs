@@ -126,7 +126,7 @@ namespace Nancy.Hosting.Self
                     }
 
                     NancyModule.CurrentRequest.Value = new Request(ParseQuery(pathAndQuery.Length > 1 ? pathAndQuery[1] : ""), request.InputStream);
-                    object result = route.Action(new DynamicDictionary(parameters));
+                    object result = route.Action(parameters);
                     Response response = result as Response ?? (Response)(string)result;
                     module.After?.Invoke(new NancyContext { Response = response });
                     return response;

@@ -52,14 +52,17 @@ namespace Nancy
         public string[] Segments { get; }
         public Func<dynamic, object> Action { get; }
 
-        /// <summary>The captured {name} values when the method and every segment match, else null.</summary>
-        public Dictionary<string, object> Match(string method, string[] segments)
+        /// <summary>
+        /// The captured {name} values, as members of a dynamic that casts to a dictionary, when
+        /// the method and every segment match; else null.
+        /// </summary>
+        public IDictionary<string, object> Match(string method, string[] segments)
         {
             if (method != Method || segments.Length != Segments.Length)
             {
                 return null;
             }
-            var captured = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+            IDictionary<string, object> captured = new ExpandoObject();
             for (int i = 0; i < segments.Length; i++)
             {
                 string template = Segments[i];
@@ -76,7 +79,7 @@ namespace Nancy
         }
     }
 
-    /// <summary>Named values read as members or by index; absent ones are null.</summary>
+    /// <summary>Named values read by index; absent ones are null.</summary>
     internal class DynamicDictionary : DynamicObject
     {
         private readonly Dictionary<string, object> values;
@@ -86,22 +89,10 @@ namespace Nancy
             this.values = values;
         }
 
-        public override bool TryGetMember(GetMemberBinder binder, out object result)
-        {
-            values.TryGetValue(binder.Name, out result);
-            return true;
-        }
-
         public override bool TryGetIndex(GetIndexBinder binder, object[] indexes, out object result)
         {
             values.TryGetValue(indexes[0].ToString(), out result);
             return true;
-        }
-
-        public override bool TryConvert(ConvertBinder binder, out object result)
-        {
-            result = values;
-            return binder.Type.IsAssignableFrom(values.GetType());
         }
     }
 

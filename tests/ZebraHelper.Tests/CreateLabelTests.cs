@@ -10,6 +10,7 @@ namespace ZebraHelper.Tests
         public CreateLabelTests(ServiceFixture service)
         {
             this.service = service;
+            service.Reset();
         }
 
         [Fact]
