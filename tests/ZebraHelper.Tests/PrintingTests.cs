@@ -55,30 +55,21 @@ namespace ZebraHelper.Tests
         }
 
         [Fact]
-        public void OtherPrintersGetLabelsAndRawCommandsThroughTheSpooler()
+        public void OtherPrintersGetLabelsAndRawCommandsThroughTheSpoolerAndUnknownNamesFail()
         {
             PrinterModule.isZebraPrinter = false;
             PrinterModule.printerAddress = "Office";
             PrinterModule.braceLetPrinterAddress = "Bracelet";
             string office = Spooler("Office"), bracelet = Spooler("Bracelet");
-            string guid = service.CreateLabel();
 
-            Assert.Equal("success", (string)service.GetJson($"/label/{guid}/end")["status"]);
+            Assert.Equal("success", (string)service.GetJson($"/label/{service.CreateLabel()}/end")["status"]);
             Assert.Equal("success", (string)service.PostRaw("{\"command\": \"^XA^FDraw^FS^XZ\"}")["status"]);
-
             Assert.Equal("^XA^LL239^PW399~SD10^XZ", File.ReadAllText(office));
             Assert.Equal("^XA^FDraw^FS^XZ", File.ReadAllText(bracelet));
-        }
 
-        [Fact]
-        public void OtherPrintersWithNoSuchNameFail()
-        {
-            PrinterModule.isZebraPrinter = false;
             PrinterModule.printerAddress = "Nowhere";
             PrinterModule.braceLetPrinterAddress = "Nowhere";
-            string guid = service.CreateLabel();
-
-            Assert.StartsWith("An error occurred while printing the label", (string)service.GetJson($"/label/{guid}/end")["message"]);
+            Assert.StartsWith("An error occurred while printing the label", (string)service.GetJson($"/label/{service.CreateLabel()}/end")["message"]);
             Assert.Equal("Failed to send command to non-Zebra printer.", (string)service.PostRaw("{\"command\": \"^XA^XZ\"}")["message"]);
         }
 
