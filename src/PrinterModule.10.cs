@@ -118,8 +118,14 @@ namespace ZebraHelper
                     {
                         Zebra.Sdk.Comm.UsbConnection connection = new Zebra.Sdk.Comm.UsbConnection(printerAddress);
                         connection.Open();
-                        connection.Write(Encoding.UTF8.GetBytes(zplCommand));
-                        connection.Close();
+                        try
+                        {
+                            connection.Write(Encoding.UTF8.GetBytes(zplCommand));
+                        }
+                        finally
+                        {
+                            connection.Close();
+                        }
                     }
                     else if (!OtherPrinterUtility.RawDataToPrinter(printerAddress, Encoding.UTF8.GetBytes(zplCommand)))
                     {
@@ -133,9 +139,11 @@ namespace ZebraHelper
                 }
                 catch (Exception ex)
                 {
-                    // Clearing the cached address makes the next print rediscover the printer, so
-                    // a printer that was unplugged or re-enumerated is picked up again.
-                    printerAddress = null;
+                    // Clearing the cached Zebra address makes the next print rediscover the
+                    // printer, so a printer that was unplugged or re-enumerated is picked up again.
+                    // Other printers are never rediscovered, so their configured name is kept.
+                    if (isZebraPrinter)
+                        printerAddress = null;
                     return Response.AsJson(new { status = "fail", message = "An error occurred while printing the label: " + ex.Message });
                 }
             }

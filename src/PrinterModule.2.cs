@@ -18,8 +18,12 @@ namespace ZebraHelper
         {
             printerDpi = GetPrinterDpi();
             dotsPerMillimeter = (float)(printerDpi / 25.4);
-            marginLeft = localMarginLeft;
-            marginTop = localMarginTop;
+            if (!marginsInitialized)
+            {
+                marginLeft = localMarginLeft;
+                marginTop = localMarginTop;
+                marginsInitialized = true;
+            }
 
             Get("/label/create/{width}/{height}", parameters =>
             {
@@ -90,6 +94,9 @@ namespace ZebraHelper
 
                 if (string.IsNullOrEmpty(fontName))
                     return Response.AsJson(new { status = "fail", message = "Font name must be provided." });
+
+                if (!IsAlphanumeric(fontName))
+                    return Response.AsJson(new { status = "fail", message = "Invalid font name." });
 
                 string orientation = (string)parameters.orientation;
 
@@ -254,7 +261,7 @@ namespace ZebraHelper
 
                 Label currentLabel = labels[guid];
 
-                string qrCommand = $"^FO{currentLabel.X},{currentLabel.Y}^BQ,{model},{magnification},{qualityLevel},{errorCorrection}^FH^FDQA,{EncodeFieldData(data)}^FS";
+                string qrCommand = $"^FO{currentLabel.X},{currentLabel.Y}^BQ,{model},{magnification},{errorCorrection},{qualityLevel}^FH^FDQA,{EncodeFieldData(data)}^FS";
 
                 currentLabel.Content += qrCommand;
                 var minimumQRSize = model == 1 ? 177 : 105;
@@ -429,8 +436,14 @@ namespace ZebraHelper
                         {
                             UsbConnection usbConnection = new UsbConnection(printerAddress);
                             usbConnection.Open();
-                            usbConnection.Write(System.Text.Encoding.UTF8.GetBytes(zplString));
-                            usbConnection.Close();
+                            try
+                            {
+                                usbConnection.Write(System.Text.Encoding.UTF8.GetBytes(zplString));
+                            }
+                            finally
+                            {
+                                usbConnection.Close();
+                            }
                         }
                         else if (!OtherPrinterUtility.RawDataToPrinter(printerAddress, System.Text.Encoding.UTF8.GetBytes(zplString)))
                         {
@@ -442,7 +455,8 @@ namespace ZebraHelper
                     }
                     catch (Exception ex)
                     {
-                        printerAddress = null;
+                        if (isZebraPrinter)
+                            printerAddress = null;
                         return Response.AsJson(new { status = "fail", message = "An error occurred while printing the label: " + ex.Message });
                     }
                 }

@@ -5,12 +5,13 @@ using Nancy;
 using Newtonsoft.Json;
 using System.Runtime.InteropServices;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 
 namespace ZebraHelper
 {
     public partial class PrinterModule : NancyModule
     {
-        private static Dictionary<Guid, Label> labels = new Dictionary<Guid, Label>();
+        private static IDictionary<Guid, Label> labels = new ConcurrentDictionary<Guid, Label>();
 
         private object CreateLabel(dynamic parameters)
         {

@@ -10,7 +10,7 @@ namespace ZebraHelper
     {
         /// <summary>
         /// Route handler for setting label margins. Either forwards the whole request, or validates
-        /// both margins, adds the local offsets and stores the results in the module's marginLeft
+        /// both margins, adds the local offsets and stores the results in the shared marginLeft
         /// and marginTop fields.
         /// </summary>
         private dynamic SetMargins(dynamic parameters)
@@ -35,8 +35,8 @@ namespace ZebraHelper
             }
             // Fields are assigned only after both margins pass, so a rejected top margin leaves
             // the previous left margin unchanged.
-            this.marginLeft = marginLeft+localMarginLeft;
-            this.marginTop = marginTop+localMarginTop;
+            PrinterModule.marginLeft = marginLeft+localMarginLeft;
+            PrinterModule.marginTop = marginTop+localMarginTop;
 
             return Response.AsJson(new { status = "success", message = "Margins set successfully." }, HttpStatusCode.OK);
         }

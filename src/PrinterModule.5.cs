@@ -42,6 +42,14 @@ namespace ZebraHelper {
                 });
             }
 
+            // The name is written unescaped into the ^A command, so only letters and digits pass.
+            if (!IsAlphanumeric(fontName)) {
+                return Response.AsJson(new {
+                    type = "fail",
+                    message = "Invalid font name."
+                });
+            }
+
             string orientation = parameters.orientation;
             // Only the four uppercase letters pass, and a lowercase letter is rejected.
             if (string.IsNullOrEmpty(orientation) || (orientation != "N" && orientation != "R" && orientation != "I" && orientation != "B")) {

@@ -67,8 +67,8 @@ namespace ZebraHelper
                 label.Y,
                 model,
                 magnification,
-                qualityLevel,
                 errorCorrection,
+                qualityLevel,
                 EscapeFieldData(qrCodeData)
             );
 

@@ -14,8 +14,11 @@ namespace ZebraHelper
     {
         private static int printerDpi;
         private static float dotsPerMillimeter;
-        private int marginLeft;
-        private int marginTop;
+        // Nancy builds a new module for each request, so the margins that setMargins stores
+        // are static, and taken from the settings only by the first module.
+        private static int marginLeft;
+        private static int marginTop;
+        private static bool marginsInitialized;
 
         private Response ForwardRequest(string callPath, dynamic parameters, string forwardToIP) {
             try
@@ -56,20 +59,21 @@ namespace ZebraHelper
         {
             try 
             {
-                var client = new HttpClient();
-                var json = JsonConvert.SerializeObject(new { command = zplCommand });
-                var content = new StringContent(json, Encoding.UTF8, "application/json");
+                using (var client = new HttpClient()) {
+                    var json = JsonConvert.SerializeObject(new { command = zplCommand });
+                    var content = new StringContent(json, Encoding.UTF8, "application/json");
 
-                var response = await client.PostAsync(forwardToIP + "/printer/sendRawCommand", content);
+                    var response = await client.PostAsync(forwardToIP + "/printer/sendRawCommand", content);
 
-                // A failed status from the remote host comes back as a normal JSON body with
-                // success = false, not as an HTTP error.
-                if(!response.IsSuccessStatusCode) {
-                    var responseBody = await response.Content.ReadAsStringAsync();
-                    return Response.AsJson(new { success = false, message = $"Error forwarding request: {responseBody}" });
+                    // A failed status from the remote host comes back as a normal JSON body with
+                    // success = false, not as an HTTP error.
+                    if(!response.IsSuccessStatusCode) {
+                        var responseBody = await response.Content.ReadAsStringAsync();
+                        return Response.AsJson(new { success = false, message = $"Error forwarding request: {responseBody}" });
+                    }
+
+                    return Response.AsJson(new { result = "success", message = "Command forwarded successfully." });
                 }
-
-                return Response.AsJson(new { result = "success", message = "Command forwarded successfully." });
             }
             catch (Exception ex) {
                 return Response.AsJson(new { result = "fail", message = $"Error during forwarding: {ex.Message}" });

@@ -1,6 +1,6 @@
 // Stand-in for Nancy's self host, which no registry here serves: listens with HttpListener,
-// keeps one instance of each NancyModule for the host's life and answers each request from the
-// route that matches it.
+// builds the route table from one instance of each NancyModule and, as Nancy does, answers each
+// request from a new instance of the module whose route matches it.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -115,18 +115,19 @@ namespace Nancy.Hosting.Self
             }
             string[] segments = path.Trim('/').Split('/');
 
-            foreach (NancyModule module in modules)
+            foreach (NancyModule routeTable in modules)
             {
-                foreach (Route route in module.Routes)
+                for (int i = 0; i < routeTable.Routes.Count; i++)
                 {
-                    var parameters = route.Match(request.HttpMethod, segments);
+                    var parameters = routeTable.Routes[i].Match(request.HttpMethod, segments);
                     if (parameters == null)
                     {
                         continue;
                     }
 
                     NancyModule.CurrentRequest.Value = new Request(ParseQuery(pathAndQuery.Length > 1 ? pathAndQuery[1] : ""), request.InputStream);
-                    object result = route.Action(parameters);
+                    var module = (NancyModule)Activator.CreateInstance(routeTable.GetType());
+                    object result = module.Routes[i].Action(parameters);
                     Response response = result as Response ?? (Response)(string)result;
                     module.After?.Invoke(new NancyContext { Response = response });
                     return response;

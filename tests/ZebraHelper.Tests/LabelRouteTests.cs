@@ -51,9 +51,10 @@ namespace ZebraHelper.Tests
         }
 
         [Fact]
-        public void SetFontTurnsMillimetresIntoDotsAndRefusesAnUnknownOrientation()
+        public void SetFontTurnsMillimetresIntoDotsAndRefusesAnUnknownOrientationOrFontName()
         {
             Refused(Call("setFont/0/X/3/2"), "Invalid orientation.");
+            Refused(Call("setFont/0%5EXZ/N/3/2"), "Invalid font name.");
 
             Assert.Contains("^FO5,7^A0N,23,15^FH^FDA^FS", Compose("setFont/0/N/3/2", "printText?text=A"));
         }
@@ -86,14 +87,14 @@ namespace ZebraHelper.Tests
         }
 
         [Fact]
-        public void PrintQrCodeMovesBelowTheWholeCode()
+        public void PrintQrCodePutsTheErrorCorrectionInItsSlotAndMovesBelowTheWholeCode()
         {
             Refused(Call("printQRCode/Q%5E/3/0/2?data=hi"), "Invalid error correction.");
             Refused(Call("printQRCode/Q/3/0/3?data=hi"), "Invalid model.");
 
             string printed = Compose("printQRCode/Q/3/0/2?data=h%5Ei", "printText?text=B");
 
-            Assert.Contains("^FO5,7^BQ,2,3,0,Q^FH^FDQA,h_5Ei^FS^FO5,322^", printed);
+            Assert.Contains("^FO5,7^BQ,2,3,Q,0^FH^FDQA,h_5Ei^FS^FO5,322^", printed);
         }
 
         [Fact]

@@ -55,7 +55,7 @@ namespace ZebraHelper.Tests
         }
 
         [Fact]
-        public void OtherPrintersGetLabelsAndRawCommandsThroughTheSpoolerAndUnknownNamesFail()
+        public void OtherPrintersGetLabelsAndRawCommandsThroughTheSpoolerAndAFailedPrintKeepsThePrinter()
         {
             PrinterModule.isZebraPrinter = false;
             PrinterModule.printerAddress = "Office";
@@ -67,10 +67,13 @@ namespace ZebraHelper.Tests
             Assert.Equal("^XA^LL239^PW399~SD10^XZ", File.ReadAllText(office));
             Assert.Equal("^XA^FDraw^FS^XZ", File.ReadAllText(bracelet));
 
-            PrinterModule.printerAddress = "Nowhere";
+            File.Delete(office);
             PrinterModule.braceLetPrinterAddress = "Nowhere";
-            Assert.StartsWith("An error occurred while printing the label", (string)service.GetJson($"/label/{service.CreateLabel()}/end")["message"]);
+            string guid = service.CreateLabel();
+            Assert.StartsWith("An error occurred while printing the label", (string)service.GetJson($"/label/{guid}/end")["message"]);
             Assert.Equal("Failed to send command to non-Zebra printer.", (string)service.PostRaw("{\"command\": \"^XA^XZ\"}")["message"]);
+            Spooler("Office");
+            Assert.Equal("success", (string)service.GetJson($"/label/{guid}/end")["status"]);
         }
 
         [Fact]
