@@ -1,123 +1,113 @@
 using System;
-using System.Linq;
-using System.Linq.Expressions;
-using System.Net.Http;
-using System.Runtime;
-using System.Runtime.CompilerServices;
-using System.Text;
-using Nancy;
+using System.IO;
+using Newtonsoft.Json.Linq;
 using Nancy.Hosting.Self;
-using Newtonsoft.Json;
-using Zebra.Sdk.Comm;
 using Zebra.Sdk.Printer.Discovery;
-using Microsoft.CSharp.RuntimeBinder;
+using System.Net.Http;
 
 namespace ZebraHelper
 {
-    public partial class PrinterModule : NancyModule
+    class Program
     {
-        /// <summary>
-        /// Every parameter is checked before the label is touched, so a failed request leaves the
-        /// label's content and position unchanged.
-        /// </summary>
-        private object PrintBarcode(dynamic parameters)
+        static void Main(string[] args)
         {
-            // Check if request forwarding is enabled
-            if (!string.IsNullOrEmpty(forwardToIP))
+            // Read the JSON file.
+            var settings = JObject.Parse(File.ReadAllText("appsettings.json"));
+
+            // Get the Uri value.
+            var uriValue = settings["Uri"]?.ToString();
+
+            // Check if the Uri value is null or empty.
+            if (string.IsNullOrEmpty(uriValue))
             {
-                // Forward the request to the specified IP
-                return ForwardRequest("/label/{guid}/printBarcode/{barcodeType}/{width}/{height}/{orientation}/{printText}/{barcode}", parameters, forwardToIP);
+                // Without a Uri there is nothing to listen on, so the service stops before reading
+                // any other setting.
+                Console.WriteLine("Uri value is missing from appsettings.json. Exiting...");
+                return;
             }
 
-            Guid guid;
+            var uri = new Uri(uriValue);
 
-            // Validate GUID
-            if (!Guid.TryParse(parameters.guid, out guid))
+            // Get static variables.
+            PrinterModule.printerAddress = settings["PrinterAddress"]?.ToString();
+            PrinterModule.braceLetPrinterAddress = settings["BraceLetPrinterAddress"]?.ToString();
+            PrinterModule.logDiscoveredPrinterAddress = settings["LogDiscoveredPrinterAddress"]?.ToObject<bool>() ?? true;
+            PrinterModule.isZebraPrinter = settings["IsZebraPrinter"]?.ToObject<bool>() ?? true;
+
+            var darknessFromSettings = settings["Darkness"]?.ToObject<int>() ?? 10;
+            // Darkness is clamped to 0..30, so a setting of 45 becomes 30 and -3 becomes 0; a
+            // missing value gives 10.
+            PrinterModule.localDarkness = darknessFromSettings < 0 ? 0 : (darknessFromSettings > 30 ? 30 : darknessFromSettings);
+
+            // Get Margin values
+            PrinterModule.localMarginLeft = settings["MarginLeft"]?.ToObject<int>() ?? 0;
+            PrinterModule.localMarginTop = settings["MarginTop"]?.ToObject<int>() ?? 0;
+
+            // Get Forward Printers Target URI
+            PrinterModule.forwardToIP = settings["ForwardToIP"]?.ToString() ?? "";
+
+            // Get final label setup
+            PrinterModule.localMarginTop = settings["MarginTop"]?.ToObject<int>() ?? 0;
+            PrinterModule.spaceAfterBarcode = settings["SpaceAfterBarcode"]?.ToObject<int>() ?? 0;
+
+
+            var humanReadableToken = settings["HumanReadableEnabled"];
+            // Only a real JSON boolean is used; a string such as "false" or a number falls back to
+            // true.
+            if (humanReadableToken != null && humanReadableToken.Type == JTokenType.Boolean)
             {
-                return Response.AsJson(new { status = "fail", message = "Invalid GUID." });
+                PrinterModule.humanReadableEnabled = (bool)humanReadableToken;
+            }
+            else
+            {
+                PrinterModule.humanReadableEnabled = true; // Default value.
             }
 
-            if (!labels.ContainsKey(guid))
+            var hostConfigs = new HostConfiguration();
+            // With CreateAutomatically off, Nancy will not add a URL reservation itself, so on
+            // Windows listening on a non-localhost address may need the reservation made
+            // beforehand.
+            hostConfigs.UrlReservations = new UrlReservations()
             {
-                return Response.AsJson(new { status = "fail", message = $"Label with GUID {guid} not found." });
-            }
+                CreateAutomatically = false
+            };
 
-            string barcodeType = parameters.barcodeType;
-            string validBarcodeTypes = "B1,B2,B3,B4,B5,B7,B8,B9,BC,BE,BI,BJ,BK,BL,BM,BX,BQ,BA,BZ,BT,BR";
-
-            // Split entries carry no caret, so the type is compared without it and ^ is added when
-            // the command is built.
-            if (string.IsNullOrEmpty(barcodeType) || !validBarcodeTypes.Split(',').Contains(barcodeType))
+            using (var host = new NancyHost(hostConfigs, uri))
             {
-                return Response.AsJson(new { status = "fail", message = "Barcode type must be provided, chose from:\r\n Code 11: ^B1\r\nInterleaved 2 of 5: ^B2\r\nCode 39: ^B3\r\nCode 49: ^B4\r\nPlanet Code: ^B5\r\nPDF417: ^B7\r\nEAN-8: ^B8\r\nUPC-E: ^B9\r\nCode 128 with UCC/EAN: ^BC\r\nEAN-13: ^BE\r\nIndustrial 2 of 5: ^BI\r\nStandard 2 of 5: ^BJ\r\nANSI Codabar: ^BK\r\nLOGMARS: ^BL\r\nMSI: ^BM\r\nData Matrix: ^BX\r\nQR Code: ^BQ\r\nAztec Code: ^BA\r\nMicroPDF417: ^BZ\r\nTLC 39: ^BT\r\nGS1 DataBar: ^BR" });
+                host.Start();
+                Console.WriteLine($"Listening on {uri}. Press Enter to stop.");
+                if (PrinterModule.logDiscoveredPrinterAddress)
+                {
+                    if (PrinterModule.isZebraPrinter)
+                    {
+                        Console.WriteLine("Listing zebra printers...");
+                        // A discovery failure is only logged, so the host keeps serving requests.
+                        try
+                        {
+                            // Only the first USB printer found is printed because of the break;
+                            // the others are skipped.
+                            foreach (DiscoveredUsbPrinter printer in Zebra.Sdk.Printer.Discovery.UsbDiscoverer.GetZebraUsbPrinters(new ZebraPrinterFilter()))
+                            {
+                                Console.WriteLine("PrinterUID: " + printer.Address);
+                                break;
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            Console.WriteLine("An error occurred while discovering printers: " + ex.Message);
+                        }
+                    }
+                    else
+                    {
+                        Console.WriteLine("Listing all printers...");
+                        OtherPrinterUtility.ListAllPrinters();
+                    }
+                }
+                // Blocking here keeps the host alive until Enter is pressed, after which disposing
+                // it stops listening.
+                Console.ReadLine();
             }
-
-            // Validate width and height
-            int width, height;
-            // Zero or negative values are rejected because they would produce an invalid module
-            // width or barcode height.
-            if (!int.TryParse(parameters.width, out width) || width <= 0)
-            {
-                return Response.AsJson(new { status = "fail", message = "Invalid width. Please provide a numeric value greater than zero." });
-            }
-
-            if (!int.TryParse(parameters.height, out height) || height <= 0)
-            {
-                return Response.AsJson(new { status = "fail", message = "Invalid height. Please provide a numeric value greater than zero." });
-            }
-
-            // Validate orientation parameter
-            string orientation = parameters.orientation;
-            if (string.IsNullOrEmpty(orientation) || (orientation != "N" && orientation != "R" && orientation != "I" && orientation != "B"))
-            {
-                return Response.AsJson(new { status = "fail", message = "Invalid orientation. Must be one of 'N', 'R', 'I', or 'B'." });
-            }
-
-            // Validate barcode data
-            string barcodeData = parameters.barcode;
-            if (string.IsNullOrEmpty(barcodeData))
-            {
-                return Response.AsJson(new { status = "fail", message = "Barcode data must be provided." });
-            }
-
-            // Validate printText
-            string printText = parameters.printText;
-            // Only the exact lowercase strings are accepted; "True" or "1" fail.
-            if (string.IsNullOrEmpty(printText) || (printText != "true" && printText != "false"))
-            {
-                return Response.AsJson(new { status = "fail", message = "PrintText parameter must be 'true' or 'false'." });
-            }
-
-            Label label = labels[guid];
-            // The human-readable flag from the request is only honoured when humanReadableEnabled
-            // is set; otherwise the line is always suppressed.
-            string printTextCommand = printText == "true" ? ",Y" : ",N";
-
-            if (!humanReadableEnabled)
-            {
-                printTextCommand = ",N";
-            }
-
-            // Use the label's X and Y to position the barcode
-            string barcodeCommand = $"^FO{label.X},{label.Y}^BY{width}^{barcodeType}{orientation},{height}{printTextCommand}^FH^FD{EncodeFieldData(barcodeData)}^FS";
-
-            // Append the barcode command to the label content
-            label.Content += barcodeCommand;
-
-            // Adjust the Y position based on barcode height and gap
-            label.Y += height + spaceAfterBarcode;
-
-            // Extra room is reserved for the interpretation line only when it was actually
-            // requested and enabled, matching the ",Y" case above.
-            if (printText == "true" && humanReadableEnabled)
-            {
-                label.Y += label.FontHeight;
-            }
-
-            // X resets to the left margin so the next element starts a new row.
-            label.X = marginLeft;
-
-            return Response.AsJson(new { status = "success", message = $"Barcode printed: {barcodeData} on label {guid}" });
         }
     }
+
 }
