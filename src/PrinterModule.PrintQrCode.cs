@@ -18,15 +18,15 @@ namespace ZebraHelper
                 return this.ForwardRequest("/label/{guid}/printQRCode/{errorCorrection}/{magnification}/{qualityLevel}/{model}", parameters, forwardToIP);
             }
 
-            Guid result;
-            if (!Guid.TryParse(parameters.guid, out result))
+            Guid guid;
+            if (!Guid.TryParse(parameters.guid, out guid))
             {
                 return Response.AsJson(new { status = "fail", message = "Invalid GUID." });
             }
 
-            if (!labels.ContainsKey(result))
+            if (!labels.ContainsKey(guid))
             {
-                return Response.AsJson(new { status = "fail", message = $"Label with GUID {result} not found." });
+                return Response.AsJson(new { status = "fail", message = $"Label with GUID {guid} not found." });
             }
 
             string qrCodeData = Request.Query["data"];
@@ -60,7 +60,7 @@ namespace ZebraHelper
 
             // Every check has passed by this point, so a failed request leaves the label's content
             // and position unchanged.
-            Label label = labels[result];
+            Label label = labels[guid];
             string printCommand = string.Format(
                 "^FO{0},{1}^BQ,{2},{3},{4},{5}^FH^FDQA,{6}^FS",
                 label.X,
@@ -77,16 +77,16 @@ namespace ZebraHelper
             label.Content += printCommand;
 
             // 更新每張標籤的偏移位置
-            int labelLengthMM = model == 1 ? 177 : 105;
-            int labelLengthDots = labelLengthMM * magnification;
+            int minimumQrSize = model == 1 ? 177 : 105;
+            int qrCodeHeight = minimumQrSize * magnification;
             // The next element starts below the whole code: 105 * 3 = 315 dots for model 2 at
             // magnification 3.
-            label.Y += labelLengthDots;
+            label.Y += qrCodeHeight;
 
             // 重置下一張標籤開始位置為 marginLeft
             label.X = marginLeft;
 
-            return Response.AsJson(new { status = "success", message = $"QR code printed: {qrCodeData} on label {result}" });
+            return Response.AsJson(new { status = "success", message = $"QR code printed: {qrCodeData} on label {guid}" });
         }
 
         private static bool IsAlphanumeric(string value)

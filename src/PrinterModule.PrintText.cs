@@ -7,14 +7,14 @@ namespace ZebraHelper
 {
     public partial class PrinterModule : NancyModule
     {
-        private object PrintText(dynamic r)
+        private object PrintText(dynamic parameters)
         {
             string text = Request.Query["text"];
             if (!String.IsNullOrEmpty(forwardToIP))
             {
                 // The guid segment is passed as a literal placeholder and the text re-escaped; the
                 // remote host does all validation and the local label is untouched.
-                return ForwardRequest("/label/{guid}/printText?text=" + Uri.EscapeDataString(text ?? string.Empty), r, forwardToIP);
+                return ForwardRequest("/label/{guid}/printText?text=" + Uri.EscapeDataString(text ?? string.Empty), parameters, forwardToIP);
             }
             else
             {
@@ -22,7 +22,7 @@ namespace ZebraHelper
 
                 Guid guid;
 
-                if (!Guid.TryParse(r.guid, out guid))
+                if (!Guid.TryParse(parameters.guid, out guid))
                 {
                     return Response.AsJson(new { status = "fail", message = "Invalid GUID." });
                 }
@@ -40,10 +40,10 @@ namespace ZebraHelper
                 }
 
                 Label label = labels[guid];
-                string asciiToken = $"^A{label.FontName}{label.Orientation},{label.FontHeight},{label.FontWidth}";
+                string fontSettings = $"^A{label.FontName}{label.Orientation},{label.FontHeight},{label.FontWidth}";
                 // Appends a field at the current cursor without moving it, so repeated calls
                 // overprint at the same X,Y.
-                label.Content += $"^FO{label.X},{label.Y}{asciiToken}^FH^FD{EncodeFieldData(text)}^FS";
+                label.Content += $"^FO{label.X},{label.Y}{fontSettings}^FH^FD{EncodeFieldData(text)}^FS";
 
                 return Response.AsJson(new { status = "success", message = $"Text printed: {text} on label {guid}" });
 
@@ -51,12 +51,12 @@ namespace ZebraHelper
             }
         }
 
-        private object PrintLine(dynamic r)
+        private object PrintLine(dynamic parameters)
         {
             string text = Request.Query["text"];
             if (!String.IsNullOrEmpty(forwardToIP))
             {
-                return ForwardRequest("/label/{guid}/printTextLn?text=" + Uri.EscapeDataString(text ?? string.Empty), r, forwardToIP);
+                return ForwardRequest("/label/{guid}/printTextLn?text=" + Uri.EscapeDataString(text ?? string.Empty), parameters, forwardToIP);
             }
             else
             {
@@ -64,7 +64,7 @@ namespace ZebraHelper
 
                 Guid guid;
 
-                if (!Guid.TryParse(r.guid, out guid))
+                if (!Guid.TryParse(parameters.guid, out guid))
                 {
                     return Response.AsJson(new { status = "fail", message = "Invalid GUID." });
                 }
@@ -75,8 +75,8 @@ namespace ZebraHelper
                 }
 
                 Label label = labels[guid];
-                string asciiToken = $"^A{label.FontName}{label.Orientation},{label.FontHeight},{label.FontWidth}";
-                label.Content += $"^FO{label.X},{label.Y}{asciiToken}^FH^FD{EncodeFieldData(text)}^FS";
+                string fontSettings = $"^A{label.FontName}{label.Orientation},{label.FontHeight},{label.FontWidth}";
+                label.Content += $"^FO{label.X},{label.Y}{fontSettings}^FH^FD{EncodeFieldData(text)}^FS";
                 // Moves the cursor one dot past the font height, e.g. Y=50 with height 30 gives
                 // 60+21=81; X returns to the left margin.
                 label.Y += label.FontHeight + 1;

@@ -20,16 +20,16 @@ namespace ZebraHelper {
             if (!string.IsNullOrEmpty(forwardToIP))
                 return ForwardRequest("/label/{guid}/setFont/{fontName}/{orientation}/{fontHeight}/{fontWidth}", parameters, forwardToIP);
 
-            Guid g;
-            if (!Guid.TryParse(parameters.guid, out g)) {
+            Guid guid;
+            if (!Guid.TryParse(parameters.guid, out guid)) {
                 return Response.AsJson(new {
                     type = "fail",
                     message = "Invalid GUID."
                 });
-            } else if (!labels.ContainsKey(g)) {
+            } else if (!labels.ContainsKey(guid)) {
                 return Response.AsJson(new {
                     type = "fail",
-                    message = $"Label with GUID {g} not found."
+                    message = $"Label with GUID {guid} not found."
                 });
             }
 
@@ -79,16 +79,16 @@ namespace ZebraHelper {
 
             // Fields are written only after every check passes, so a failed request leaves the
             // label unchanged.
-            labels[g].FontName = fontName;
-            labels[g].Orientation = orientation;
+            labels[guid].FontName = fontName;
+            labels[guid].Orientation = orientation;
             // Millimetres become printer dots, and the cast truncates toward zero rather than
             // rounding: 2.5 mm at 8 dots per millimetre gives 20 dots, and 0.1 mm gives 0. A
             // positive size can therefore still be stored as zero dots.
-            labels[g].FontHeight = (int)(fontHeight * dotsPerMillimeter);
-            labels[g].FontWidth = (int)(fontWidth * dotsPerMillimeter);
+            labels[guid].FontHeight = (int)(fontHeight * dotsPerMillimeter);
+            labels[guid].FontWidth = (int)(fontWidth * dotsPerMillimeter);
             return Response.AsJson(new {
                 type = "success",
-                message = $"Font set for label {g}"
+                message = $"Font set for label {guid}"
             });
         }
     }

@@ -97,9 +97,9 @@ namespace ZebraHelper
                 var jsonData = File.ReadAllText(filePath);
 
                 var jsonDeserialized = JObject.Parse(jsonData);
-                var method = jsonDeserialized["PrinterDpi"];
+                var printerDpiValue = jsonDeserialized["PrinterDpi"];
                 // A missing "PrinterDpi" key or a value that isn't an integer throws here.
-                return (int)method;
+                return (int)printerDpiValue;
             }
             else  
                 throw new FileNotFoundException($"The appsettings.json file was not found in the directory {Directory.GetCurrentDirectory()}");
