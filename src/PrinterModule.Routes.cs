@@ -90,7 +90,7 @@ namespace ZebraHelper
                 if (!labels.ContainsKey(guid))
                     return Response.AsJson(new { status = "fail", message = $"Label with GUID {guid} not found." });
 
-                string fontName = (string)parameters.fontName;
+                string fontName = parameters.fontName;
 
                 if (string.IsNullOrEmpty(fontName))
                     return Response.AsJson(new { status = "fail", message = "Font name must be provided." });
@@ -98,7 +98,7 @@ namespace ZebraHelper
                 if (!IsAlphanumeric(fontName))
                     return Response.AsJson(new { status = "fail", message = "Invalid font name." });
 
-                string orientation = (string)parameters.orientation;
+                string orientation = parameters.orientation;
 
                 if (string.IsNullOrEmpty(orientation) || (orientation != "N" && orientation != "R" && orientation != "I" && orientation != "B"))
                     return Response.AsJson(new { status = "fail", message = "Invalid orientation. Must be one of 'N', 'R', 'I', or 'B'." });
@@ -182,7 +182,7 @@ namespace ZebraHelper
                 if (!labels.ContainsKey(guid))
                     return Response.AsJson(new { status = "fail", message = $"Label with GUID {guid} not found." });
 
-                string barcodeType = (string)parameters.barcodeType;
+                string barcodeType = parameters.barcodeType;
                 string validBarcodeTypes = "B1,B2,B3,B4,B5,B7,B8,B9,BC,BE,BI,BJ,BK,BL,BM,BX,BQ,BA,BZ,BT,BR";
                 if (string.IsNullOrEmpty(barcodeType) || !validBarcodeTypes.Split(',').Contains(barcodeType))
                     return Response.AsJson(new { status = "fail", message = "Barcode type must be provided, chose from:\r\n Code 11: ^B1\r\nInterleaved 2 of 5: ^B2\r\nCode 39: ^B3\r\nCode 49: ^B4\r\nPlanet Code: ^B5\r\nPDF417: ^B7\r\nEAN-8: ^B8\r\nUPC-E: ^B9\r\nCode 128 with UCC/EAN: ^BC\r\nEAN-13: ^BE\r\nIndustrial 2 of 5: ^BI\r\nStandard 2 of 5: ^BJ\r\nANSI Codabar: ^BK\r\nLOGMARS: ^BL\r\nMSI: ^BM\r\nData Matrix: ^BX\r\nQR Code: ^BQ\r\nAztec Code: ^BA\r\nMicroPDF417: ^BZ\r\nTLC 39: ^BT\r\nGS1 DataBar: ^BR" });
@@ -195,15 +195,15 @@ namespace ZebraHelper
                 if (!int.TryParse((string)parameters.height, out height) || height <= 0)
                     return Response.AsJson(new { status = "fail", message = "Invalid height. Please provide a numeric value greater than zero." });
 
-                string orientation = (string)parameters.orientation;
+                string orientation = parameters.orientation;
                 if (string.IsNullOrEmpty(orientation) || (orientation != "N" && orientation != "R" && orientation != "I" && orientation != "B"))
                     return Response.AsJson(new { status = "fail", message = "Invalid orientation. Must be one of 'N', 'R', 'I', or 'B'." });
 
-                string printText = (string)parameters.printText;
+                string printText = parameters.printText;
                 if (string.IsNullOrEmpty(printText) || (printText != "true" && printText != "false"))
                     return Response.AsJson(new { status = "fail", message = "PrintText parameter must be 'true' or 'false'." });
 
-                string barcode = (string)parameters.barcode;
+                string barcode = parameters.barcode;
                 if (string.IsNullOrEmpty(barcode))
                     return Response.AsJson(new { status = "fail", message = "Barcode data must be provided." });
 
@@ -246,7 +246,7 @@ namespace ZebraHelper
                 if (string.IsNullOrEmpty(data))
                     return Response.AsJson(new { status = "fail", message = "QR code data must be provided." });
 
-                string errorCorrection = (string)parameters.errorCorrection;
+                string errorCorrection = parameters.errorCorrection;
                 if (!IsAlphanumeric(errorCorrection))
                     return Response.AsJson(new { status = "fail", message = "Invalid error correction." });
 
@@ -265,9 +265,7 @@ namespace ZebraHelper
 
                 currentLabel.Content += qrCommand;
                 var minimumQRSize = model == 1 ? 177 : 105;
-                var miniatuareQRCodeHeight = magnification;
-                var increasedHeight = minimumQRSize * miniatuareQRCodeHeight;
-                currentLabel.Y += (increasedHeight);
+                currentLabel.Y += minimumQRSize * magnification;
                 currentLabel.X = marginLeft;
 
                 return Response.AsJson(new { status = "success", message = $"QR code printed: {data} on label {guid}" });

@@ -47,7 +47,6 @@ namespace ZebraHelper
             PrinterModule.forwardToIP = settings["ForwardToIP"]?.ToString() ?? "";
 
             // Get final label setup
-            PrinterModule.localMarginTop = settings["MarginTop"]?.ToObject<int>() ?? 0;
             PrinterModule.spaceAfterBarcode = settings["SpaceAfterBarcode"]?.ToObject<int>() ?? 0;
 
 
